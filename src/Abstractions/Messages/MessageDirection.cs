@@ -1,0 +1,7 @@
+namespace ProtocolConversion.Abstractions.Messages;
+
+public enum MessageDirection
+{
+    Inbound,
+    Outbound
+}
