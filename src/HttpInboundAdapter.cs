@@ -166,7 +166,17 @@ public sealed class HttpInboundAdapter : ProtocolAdapterBase
 
         // Not tied to the request's abort token, so processing continues even if the client
         // disconnects.
-        await RaiseMessageReceivedAsync(message, CancellationToken.None).ConfigureAwait(false);
+        try
+        {
+            await RaiseMessageReceivedAsync(message, CancellationToken.None).ConfigureAwait(false);
+        }
+        catch when (message.CorrelationId is { } correlationId)
+        {
+            // A failed handler never reaches the wait below, whose finally would remove the entry.
+            _pendingReplies.TryRemove(correlationId, out _);
+            throw;
+        }
+
         if (replySource is null)
         {
             context.Response.StatusCode = StatusCodes.Status202Accepted;

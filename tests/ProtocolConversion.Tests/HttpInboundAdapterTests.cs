@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reflection;
 using System.Text;
 using ProtocolConversion.Abstractions.Messages;
 using ProtocolConversion.Protocol.Http;
@@ -129,6 +130,8 @@ public sealed class HttpInboundAdapterTests
 
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         Assert.Equal("消息转换失败：no route", await response.Content.ReadAsStringAsync());
+        var pending = typeof(HttpInboundAdapter).GetField("_pendingReplies", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Assert.Empty((System.Collections.ICollection)pending.GetValue(adapter)!);
     }
 
     private static async Task<HttpStatusCode> PostWithKeyAsync(string url, string? apiKey)
