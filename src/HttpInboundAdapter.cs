@@ -229,7 +229,7 @@ public sealed class HttpInboundAdapter : ProtocolAdapterBase
             // Only reply headers prefixed "http.header." are copied; "http.header.X-Trace" becomes
             // response header "X-Trace".
             var headerName = name[HeaderPrefix.Length..];
-            if (IsRestrictedResponseHeader(headerName))
+            if (IsRestrictedHeader(headerName))
             {
                 continue;
             }
@@ -241,9 +241,10 @@ public sealed class HttpInboundAdapter : ProtocolAdapterBase
     }
 
     /// <summary>
-    /// Connection-level and framing headers are skipped because the server manages them itself.
+    /// Connection-level and framing headers are skipped, here and in forwarded requests, because the
+    /// server and the client manage them themselves.
     /// </summary>
-    private static bool IsRestrictedResponseHeader(string headerName)
+    internal static bool IsRestrictedHeader(string headerName)
     {
         return headerName.Equals("Content-Length", StringComparison.OrdinalIgnoreCase)
                || headerName.Equals("Host", StringComparison.OrdinalIgnoreCase)

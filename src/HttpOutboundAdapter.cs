@@ -67,7 +67,8 @@ public sealed class HttpOutboundAdapter : ProtocolAdapterBase
 
         foreach (var (name, value) in message.Headers)
         {
-            if (name.StartsWith(HeaderPrefix, StringComparison.OrdinalIgnoreCase))
+            if (name.StartsWith(HeaderPrefix, StringComparison.OrdinalIgnoreCase)
+                && !HttpInboundAdapter.IsRestrictedHeader(name[HeaderPrefix.Length..]))
             {
                 request.Headers.TryAddWithoutValidation(name[HeaderPrefix.Length..], value);
             }

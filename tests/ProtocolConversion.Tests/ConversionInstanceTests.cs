@@ -14,10 +14,12 @@ public sealed class ConversionInstanceTests
         var serverUrl = Loopback.FreeUrl();
         string? seenBody = null;
         string? seenCorrelationId = null;
+        string? seenHost = null;
         await using var server = await Loopback.StartServerAsync(serverUrl, async context =>
         {
             seenBody = await new StreamReader(context.Request.Body).ReadToEndAsync();
             seenCorrelationId = context.Request.Headers["X-Correlation-Id"];
+            seenHost = context.Request.Host.Value;
             context.Response.ContentType = "text/plain";
             context.Response.Headers["X-Server"] = "s";
             await context.Response.WriteAsync("pong");
@@ -36,6 +38,7 @@ public sealed class ConversionInstanceTests
         Assert.Equal("s", response.Headers.GetValues("X-Server").Single());
         Assert.Equal("ping", seenBody);
         Assert.True(Guid.TryParse(seenCorrelationId, out _));
+        Assert.Equal(new Uri(serverUrl).Authority, seenHost);
     }
 
     [Fact]
