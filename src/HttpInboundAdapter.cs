@@ -69,15 +69,16 @@ public sealed class HttpInboundAdapter : ProtocolAdapterBase
             return;
         }
 
-        await _app.StopAsync(cancellationToken).ConfigureAwait(false);
-        await _app.DisposeAsync().ConfigureAwait(false);
-        _app = null;
         // Stopping cancels every waiting request so none outlives the host.
+        // It comes first because the host's stop waits for the requests still running.
         foreach (var pending in _pendingReplies.Values)
         {
             pending.TrySetCanceled();
         }
 
+        await _app.StopAsync(cancellationToken).ConfigureAwait(false);
+        await _app.DisposeAsync().ConfigureAwait(false);
+        _app = null;
         _pendingReplies.Clear();
     }
 
