@@ -217,9 +217,8 @@ public sealed class HttpInboundAdapter : ProtocolAdapterBase
             ? StatusCodes.Status500InternalServerError
             : StatusCodes.Status200OK;
         context.Response.ContentType = reply.ContentType ?? "application/json";
-        foreach (var header in reply.Headers)
+        foreach (var (name, value) in reply.Headers)
         {
-            var (name, value) = (header.Key, header.Value);
             if (!name.StartsWith(
                     HeaderPrefix,
                     StringComparison.OrdinalIgnoreCase))
