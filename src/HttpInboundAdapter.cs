@@ -91,7 +91,6 @@ public sealed class HttpInboundAdapter : ProtocolAdapterBase
             && _pendingReplies.TryRemove(correlationId, out var pending))
         {
             pending.TrySetResult(message);
-            return Task.CompletedTask;
         }
 
         return Task.CompletedTask;
